@@ -121,7 +121,7 @@ public class LobbyManager : NetworkBehaviour
             networkManager.OnClientDisconnectCallback += HandleClientDisconnect;
         }
 
-        if (IsClient)
+        if (IsClient && !IsServer)
         {
             networkManager.OnClientDisconnectCallback += HandleClientDisconnect_ClientSide;
         }
