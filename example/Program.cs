@@ -1,4 +1,4 @@
-// The engine's part for several players in one process, each with its own copies of the scripts and stand-ins.
+// The engine's part, for several players in one process, each with its own scripts and stand-ins.
 using System.Reflection;
 using System.Runtime.Loader;
 using Netcode.Transports.Facepunch;
@@ -39,9 +39,9 @@ public static class Program
             var context = new AssemblyLoadContext(words[0]);
             foreach (var name in new[] { "Stubs", "Lobby", "Example" })
             {
-                context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name + ".dll"));
+                player = context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name + ".dll")).GetType("Program");
             }
-            players[words[0]] = player = context.Assemblies.Last().GetType("Program");
+            players[words[0]] = player;
             Call(player, "Start", words[0]);
         }
         Call(player, "Command", [words[1..]]);

@@ -10,7 +10,7 @@ public class NetworkManager : MonoBehaviour
     public const ulong ServerClientId = 0;
     const byte Connect = 0, Approved = 1, List = 2, Disconnect = 3;
 
-    // The SteamIds of the host's clients, or of a client's host, by client id.
+    // SteamIds by client id: the host's clients, or a client's host.
     readonly Dictionary<ulong, ulong> peers = new();
     readonly List<NetworkVariableBase> lists = new();
     ulong nextClientId;

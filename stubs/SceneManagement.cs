@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's scene management: there is one scene.
-
 namespace UnityEngine.SceneManagement;
 
 public record struct Scene(string name);

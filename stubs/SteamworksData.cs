@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks' lobbies, in the world that Steamworks.cs keeps.
+// Stand-in for Facepunch.Steamworks' lobbies (see Steamworks.cs).
 namespace Steamworks.Data;
 
 public record struct Lobby(SteamId Id)

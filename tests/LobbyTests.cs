@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-// Each test plays the example's players in a fresh Steam world, one test at a time (one class), and reads their screens.
+// Each test plays the example's players in a fresh Steam world (one class: one test at a time) and reads their screens.
 public class LobbyTests
 {
     readonly StringWriter output = new();
@@ -77,11 +77,12 @@ public class LobbyTests
     [Fact]
     public void ClientLeavesHostStaysThenHostShutsLobbyAndCanHostAgain()
     {
+        Assert.DoesNotContain("LobbyButton", Run("alice create pw", "alice leave", "bob lobbies"));
         Run("alice create pw", "bob joingame alice", "carol joingame alice");
         Assert.Contains("FindLobbyPanel", Screen("bob leave"));
         Assert.Matches("InLobbyPanel[^=]+alice[^=]+carol", Screen("alice"));
         Assert.DoesNotContain("bob", Screen("carol"));
-        Assert.Matches(@"Leaving Steam lobby[^=]+=+ alice's screen\s+Canvas\s+FindLobbyPanel", Run("alice leave"));
+        Assert.Contains("FindLobbyPanel", Screen("alice leave"));
         Assert.Matches(@"FindLobbyPanel\s+LobbyList\s+$", Screen("carol"));
         Assert.Single(Regex.Matches(Screen("alice create again"), "PlayerCard"));
     }
