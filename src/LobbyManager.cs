@@ -217,9 +217,9 @@ public class LobbyManager : NetworkBehaviour
     {
         // As a client, the host disconnecting means the server is gone.
         // The server will have cleared the list, which this client will see.
-        // The client's only job is to return to the main menu.
+        // The client's only job is to leave the Steam lobby and return to the main menu.
         Debug.Log("[Client] Disconnected from server. Returning to main menu.");
-        ResetLobbyStateAndUI();
+        ShutdownLobby();
     }
 
     private void AddPlayerToList(ulong clientId)
@@ -377,10 +377,10 @@ public class LobbyManager : NetworkBehaviour
             networkManager.Shutdown();
         }
 
-        // Anyone who is not the server resets the UI right away.
+        // Anyone who is not the server leaves the Steam lobby and resets the UI right away.
         if (!IsServer)
         {
-            ResetLobbyStateAndUI();
+            ShutdownLobby();
         }
     }
 

@@ -119,11 +119,8 @@ public record LobbyQuery(string Key = null, string Value = null)
 {
     public LobbyQuery WithKeyValue(string key, string value) => this with { Key = key, Value = value };
 
-    public Task<Lobby[]> RequestAsync()
-    {
-        var found = World.Lobbies.Where(pair => pair.Value.Public && pair.Value.Data.GetValueOrDefault(Key) == Value).Select(pair => new Lobby(pair.Key)).ToArray();
-        return Task.FromResult(found.Length > 0 ? found : null);
-    }
+    public Task<Lobby[]> RequestAsync() =>
+        Task.FromResult(World.Lobbies.Where(pair => pair.Value.Public && pair.Value.Data.GetValueOrDefault(Key) == Value).Select(pair => new Lobby(pair.Key)).ToArray());
 }
 
 public record struct Image(uint Width, uint Height, byte[] Data);

@@ -83,7 +83,8 @@ public class LobbyTests
         Assert.Matches("InLobbyPanel[^=]+alice[^=]+carol", Screen("alice"));
         Assert.DoesNotContain("bob", Screen("carol"));
         Assert.Contains("FindLobbyPanel", Screen("alice leave"));
-        Assert.Matches(@"FindLobbyPanel\s+LobbyList\s+$", Screen("carol"));
+        Assert.Matches(@"FindLobbyPanel\s+LobbyList\s+$", Screen("carol lobbies"));
+        Assert.DoesNotContain("LobbyButton", Run("bob lobbies"));
         Assert.Single(Regex.Matches(Screen("alice create again"), "PlayerCard"));
     }
 
