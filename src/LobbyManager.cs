@@ -84,10 +84,10 @@ public class LobbyManager : NetworkBehaviour
 
     private void InitializeNetworkManager()
     {
-        networkManager = FindFirstObjectByType<Unity.Netcode.NetworkManager>();
+        networkManager = FindFirstObjectByType<NetworkManager>();
         if (networkManager == null)
         {
-            networkManager = Instantiate(networkManagerPrefab).GetComponent<Unity.Netcode.NetworkManager>();
+            networkManager = Instantiate(networkManagerPrefab).GetComponent<NetworkManager>();
         }
 
         // Unsubscribe first to prevent any accidental double subscriptions.
